@@ -11,7 +11,6 @@ static class Desk
 
     static int Main(string[] args)
     {
-        string app = AppDomain.CurrentDomain.BaseDirectory;
         bool demo = Array.IndexOf(args, "--demo") >= 0;
         bool noBrowser = Array.IndexOf(args, "--no-browser") >= 0;
         if (Array.IndexOf(args, "--camera-check") >= 0)
@@ -41,7 +40,7 @@ static class Desk
         using (System.Threading.Mutex one = new System.Threading.Mutex(true, @"Local\DravetixLearningDesk-" + identity + (demo ? "-demo" : ""), out created)) {
             if (!created) { Console.WriteLine("此课堂已在运行，请使用已打开的学习台。"); return 2; }
             try {
-                app = OneFile.Prepare(home, !noBrowser);
+                string app = OneFile.Prepare(home, !noBrowser);
                 string runtime = System.IO.Path.Combine(app, "runtime");
                 System.IO.Directory.SetCurrentDirectory(app);
                 // Loads python312.dll from the runtime folder before Py_Main is first called, so
