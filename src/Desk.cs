@@ -37,7 +37,7 @@ static class Desk
         bool created;
         // Demo runs take a separate mutex, so a demo and a normal session can share a profile.
         // Exit code 2 means this profile is already running.
-        using (System.Threading.Mutex one = new System.Threading.Mutex(true, @"Local\DravetixLearningDesk-" + identity + (demo ? "-demo" : ""), out created)) {
+        using (System.Threading.Mutex instanceLock = new System.Threading.Mutex(true, @"Local\DravetixLearningDesk-" + identity + (demo ? "-demo" : ""), out created)) {
             if (!created) { Console.WriteLine("此课堂已在运行，请使用已打开的学习台。"); return 2; }
             try {
                 string app = OneFile.Prepare(home, !noBrowser);
@@ -59,7 +59,7 @@ static class Desk
                 if (!noBrowser && !Console.IsInputRedirected) { Console.Error.WriteLine("按回车关闭。"); Console.ReadLine(); }
                 return 1;
             }
-            finally { one.ReleaseMutex(); }
+            finally { instanceLock.ReleaseMutex(); }
         }
     }
 }

@@ -67,7 +67,7 @@ static class OneFile
         string fingerprint;
         // The cache folder is named by the first 16 hex digits of the manifest hash, so any
         // manifest change unpacks into a new folder.
-        using(Stream sourceFiles=Resource("DeskFiles")) fingerprint=Digest(sourceFiles).Substring(0,16);
+        using(Stream deskFiles=Resource("DeskFiles")) fingerprint=Digest(deskFiles).Substring(0,16);
         Dictionary<string,string> expected=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
         using(StreamReader manifest=new StreamReader(Resource("DeskFiles"))) {
             string row;
